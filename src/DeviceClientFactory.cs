@@ -52,7 +52,7 @@ namespace RokuRemoteApp.Services
             ,DeviceType.AppleTV => PairingMode.Code
             ,DeviceType.WebOS   => PairingMode.Prompt
             ,DeviceType.Samsung => PairingMode.Prompt
-            ,_                  => PairingMode.None
+            ,_                  => PairingMode.NoPairing
             ,
         };
     }

@@ -146,7 +146,7 @@ namespace RokuRemoteApp.Services
             // We only need multicast leaving, never looping back.
             udp.MulticastLoopback = false;
 
-            var multicastEP = new IPEndPoint(IPAddress.Parse("239.255.255.250"), 1900);
+            var multicastEP = IPEndPoint.Parse(Environment.GetEnvironmentVariable("LANBENOR_SSDP_ENDPOINT") ?? "239.255.255.250:1900");
             await udp.SendAsync(requestBytes, requestBytes.Length, multicastEP);
 
             var cts = new CancellationTokenSource();
@@ -254,9 +254,8 @@ namespace RokuRemoteApp.Services
                 return;
             }
 
-            // Only WebOS or Samsung reach this point, so this branch never runs and a Tizen answer
-            // never changes the type here.
-            if (device.DeviceType == DeviceType.Unknown)
+            // A set classified as WebOS by its name may be a Samsung; a Tizen answer upgrades it.
+            if (device.DeviceType == DeviceType.WebOS)
             {
                 // SSDP might not have identified this as Samsung; check the OS header.
                 if (!info.Os.Contains("Tizen", StringComparison.OrdinalIgnoreCase))

@@ -31,7 +31,7 @@ public static class NetworkUtils
         client.Send(
             payload,
             payload.Length,
-            new IPEndPoint(IPAddress.Broadcast, 9)
+            IPEndPoint.Parse(Environment.GetEnvironmentVariable("LANBENOR_WOL_ENDPOINT") ?? "255.255.255.255:9")
         );
     }
 

@@ -31,7 +31,7 @@ public static class HAPTLVEncoder
     public const byte StateM6 = 6;
 
     /// <summary>Encode (tag, value) pairs in order; empty values are emitted as a bare tag+zero length.</summary>
-    public static byte[] Encode(IEnumerable<KeyValuePair<int, byte[]>> tlvs)
+    public static byte[] Encode(params IEnumerable<KeyValuePair<int, byte[]>> tlvs)
     {
         using var ms = new MemoryStream();
         foreach (var (tag, value) in tlvs)

@@ -5,10 +5,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.Json;
-using RokuRemoteApp.Services.Cast;
-using RokuRemoteApp.Services.Mqtt;
 using RokuRemoteApp.Services.Model;
-using RokuRemoteApp.Services.Tizen.Tasks;
 using DeviceResponse = RokuRemoteApp.Services.Model.DeviceResponse;
 
 namespace RokuRemoteApp.Services.FireTV;

@@ -15,14 +15,14 @@ namespace RokuRemoteApp.Services.FireTV
 
         public FireTVPairingClient(string ip, int dialPort) : base(ip, dialPort)
         {
-            _client = new FireTVClient(ip, dialPort);
+            _client = new FireTVClient(ip, dialPort, string.Empty, null);
         }
 
         public async Task InitiatePairingAsync()
         {
             // The remote app is launched over DIAL before the PIN is requested, so the TV can show
             // it.
-            await SendDialRequestAsync("POST", "/apps/FireTVRemote").ConfigureAwait(false);
+            await SendDialRequestAsync("POST", "/apps/FireTVRemote", null).ConfigureAwait(false);
             
             // Give the Fire TV a moment to wake its Dial listener
             await Task.Delay(1500).ConfigureAwait(false);

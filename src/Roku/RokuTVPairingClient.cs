@@ -1,14 +1,18 @@
 using RokuRemoteApp.Services.Model;
-using RokuRemoteApp.Services.TCL;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Zeroconf;
-using static RokuRemoteApp.Services.Model.Cmd;
 
 namespace RokuRemoteApp.Services.Roku
 {
+    /// <summary>
+    /// Roku's ECP needs no pairing: there is nothing to start, and no credential to return.
+    /// </summary>
     public class RokuTVPairingClient : TVPairingClient
     {
+        public Task InitiatePairingAsync() => Task.CompletedTask;
+
+        public Task<string> CompletePairingAsync(string confirmationCode) => Task.FromResult(string.Empty);
     }
 }

@@ -142,8 +142,8 @@ namespace RokuRemoteApp.Services.AppleTV.Companion
         private void SendM1()
         {
             byte[] tlv = HAPTLVEncoder.Encode(
-                new KeyValuePair<int, byte[]>(HAPConstants.TLVMethod, new byte[] { 0 }),
-                new KeyValuePair<int, byte[]>(HAPConstants.TLVState, new byte[] { 1 }));
+                new KeyValuePair<int, byte[]>(HAPTLVEncoder.Method, new byte[] { 0 }),
+                new KeyValuePair<int, byte[]>(HAPTLVEncoder.State, new byte[] { 1 }));
 
             // Frame type 3 is used only for M1; every later Pair-Setup message goes out as type 4.
             SendPairingFrame(3, tlv);
@@ -169,7 +169,7 @@ namespace RokuRemoteApp.Services.AppleTV.Companion
                         continue;
 
                     Dictionary<int, byte[]> decoded = HAPTLVEncoder.Decode(tlv);
-                    if (HAPTLVEncoder.GetState(decoded) != HAPConstants.StateM2) continue;
+                    if (HAPTLVEncoder.GetState(decoded) != HAPTLVEncoder.StateM2) continue;
                     m2 = decoded;
                 }
                 catch (Exception)
@@ -183,9 +183,9 @@ namespace RokuRemoteApp.Services.AppleTV.Companion
 
             // Redundant after the filter above, but it raises the TLV's own error if the server
             // put an error code in M2.
-            HAPCrypto.CheckState(m2, HAPConstants.StateM2, "M2");
-            _srpSalt = HAPCrypto.Require(m2, HAPConstants.TLVSalt, "M2 salt");
-            byte[] bBytes = HAPCrypto.Require(m2, HAPConstants.TLVPublicKey, "M2 public key");
+            HAPCrypto.CheckState(m2, HAPTLVEncoder.StateM2, "M2");
+            _srpSalt = HAPCrypto.Require(m2, HAPTLVEncoder.Salt, "M2 salt");
+            byte[] bBytes = HAPCrypto.Require(m2, HAPTLVEncoder.PublicKey, "M2 public key");
             // Sign 1 makes B non-negative even when its first byte has the high bit set.
             _srpB = new BigInteger(1, bBytes);
         }
@@ -226,9 +226,9 @@ namespace RokuRemoteApp.Services.AppleTV.Companion
             m1Digest.DoFinal(_srpM1, 0);
 
             byte[] tlv = HAPTLVEncoder.Encode(
-                new KeyValuePair<int, byte[]>(HAPConstants.TLVState, new byte[] { HAPConstants.StateM3 }),
-                new KeyValuePair<int, byte[]>(HAPConstants.TLVPublicKey, aPub),
-                new KeyValuePair<int, byte[]>(HAPConstants.TLVProof, _srpM1));
+                new KeyValuePair<int, byte[]>(HAPTLVEncoder.State, new byte[] { HAPTLVEncoder.StateM3 }),
+                new KeyValuePair<int, byte[]>(HAPTLVEncoder.PublicKey, aPub),
+                new KeyValuePair<int, byte[]>(HAPTLVEncoder.Proof, _srpM1));
 
             SendPairingFrame(4, tlv);
         }
@@ -236,8 +236,8 @@ namespace RokuRemoteApp.Services.AppleTV.Companion
         private void ReceiveM4()
         {
             Dictionary<int, byte[]> tlv = ReceivePairingTlv();
-            HAPCrypto.CheckState(tlv, HAPConstants.StateM4, "M4");
-            byte[] serverProof = HAPCrypto.Require(tlv, HAPConstants.TLVProof, "M4 server proof");
+            HAPCrypto.CheckState(tlv, HAPTLVEncoder.StateM4, "M4");
+            byte[] serverProof = HAPCrypto.Require(tlv, HAPTLVEncoder.Proof, "M4 server proof");
 
             // A is re-padded the same way as in SendM3 so the expected M2 = H(A | M1 | K) matches
             // the server's.
@@ -279,9 +279,9 @@ namespace RokuRemoteApp.Services.AppleTV.Companion
             byte[] signature = signer.GenerateSignature();
 
             byte[] innerTlv = HAPTLVEncoder.Encode(
-                new KeyValuePair<int, byte[]>(HAPConstants.TLVIdentifier, identifier),
-                new KeyValuePair<int, byte[]>(HAPConstants.TLVPublicKey, ltpkBytes),
-                new KeyValuePair<int, byte[]>(HAPConstants.TLVSignature, signature));
+                new KeyValuePair<int, byte[]>(HAPTLVEncoder.Identifier, identifier),
+                new KeyValuePair<int, byte[]>(HAPTLVEncoder.PublicKey, ltpkBytes),
+                new KeyValuePair<int, byte[]>(HAPTLVEncoder.Signature, signature));
 
             // M5 and M6 share this key and differ only by nonce label, so the labels must stay
             // distinct.
@@ -289,8 +289,8 @@ namespace RokuRemoteApp.Services.AppleTV.Companion
             byte[] encrypted = HAPCrypto.ChaCha20Encrypt(key, "PS-Msg05", innerTlv);
 
             byte[] m5 = HAPTLVEncoder.Encode(
-                new KeyValuePair<int, byte[]>(HAPConstants.TLVState, new byte[] { HAPConstants.StateM5 }),
-                new KeyValuePair<int, byte[]>(HAPConstants.TLVEncryptedData, encrypted));
+                new KeyValuePair<int, byte[]>(HAPTLVEncoder.State, new byte[] { HAPTLVEncoder.StateM5 }),
+                new KeyValuePair<int, byte[]>(HAPTLVEncoder.EncryptedData, encrypted));
 
             SendPairingFrame(4, m5);
         }
@@ -298,17 +298,17 @@ namespace RokuRemoteApp.Services.AppleTV.Companion
         private HAPCredentials ReceiveM6()
         {
             Dictionary<int, byte[]> m6 = ReceivePairingTlv();
-            HAPCrypto.CheckState(m6, HAPConstants.StateM6, "M6");
+            HAPCrypto.CheckState(m6, HAPTLVEncoder.StateM6, "M6");
 
             byte[] key = HAPCrypto.Hkdf(_srpK!, "Pair-Setup-Encrypt-Salt", "Pair-Setup-Encrypt-Info", 32);
             // ChaCha20Decrypt is expected to throw if authentication fails, before any inner field
             // is trusted.
-            byte[] innerPlain = HAPCrypto.ChaCha20Decrypt(key, "PS-Msg06", HAPCrypto.Require(m6, HAPConstants.TLVEncryptedData, "M6 encrypted data"));
+            byte[] innerPlain = HAPCrypto.ChaCha20Decrypt(key, "PS-Msg06", HAPCrypto.Require(m6, HAPTLVEncoder.EncryptedData, "M6 encrypted data"));
             Dictionary<int, byte[]> inner = HAPTLVEncoder.Decode(innerPlain);
 
-            byte[] atvId = HAPCrypto.Require(inner, HAPConstants.TLVIdentifier, "M6 Apple TV identifier");
-            byte[] atvLtpk = HAPCrypto.Require(inner, HAPConstants.TLVPublicKey, "M6 Apple TV public key");
-            byte[] atvSign = HAPCrypto.Require(inner, HAPConstants.TLVSignature, "M6 Apple TV signature");
+            byte[] atvId = HAPCrypto.Require(inner, HAPTLVEncoder.Identifier, "M6 Apple TV identifier");
+            byte[] atvLtpk = HAPCrypto.Require(inner, HAPTLVEncoder.PublicKey, "M6 Apple TV public key");
+            byte[] atvSign = HAPCrypto.Require(inner, HAPTLVEncoder.Signature, "M6 Apple TV signature");
 
             byte[] accessorySignSalt = HAPCrypto.Hkdf(_srpK!, "Pair-Setup-Accessory-Sign-Salt", "Pair-Setup-Accessory-Sign-Info", 32);
             byte[] sigInput = HAPCrypto.Concat(accessorySignSalt, atvId, atvLtpk);

@@ -41,8 +41,8 @@ namespace RokuRemoteApp.Services.AppleTV.Companion
             byte[] clientPublic = ((X25519PublicKeyParameters)pair.Public).GetEncoded();
 
             byte[] m1Tlv = HAPTLVEncoder.Encode(
-                new KeyValuePair<int, byte[]>(HAPConstants.TLVState, new byte[] { HAPConstants.StateM1 }),
-                new KeyValuePair<int, byte[]>(HAPConstants.TLVPublicKey, clientPublic));
+                new KeyValuePair<int, byte[]>(HAPTLVEncoder.State, new byte[] { HAPTLVEncoder.StateM1 }),
+                new KeyValuePair<int, byte[]>(HAPTLVEncoder.PublicKey, clientPublic));
 
             var m1Content = new OrderedDictionary<string, object>
             {
@@ -53,9 +53,9 @@ namespace RokuRemoteApp.Services.AppleTV.Companion
             connection.SendFrame(5, OPACKEncoder.Encode(m1Content));
 
             Dictionary<int, byte[]> m2 = ReceiveTlv(connection);
-            HAPCrypto.CheckState(m2, HAPConstants.StateM2, "Verify M2");
-            byte[] atvPublic = HAPCrypto.Require(m2, HAPConstants.TLVPublicKey, "Verify M2 public key");
-            byte[] encrypted = HAPCrypto.Require(m2, HAPConstants.TLVEncryptedData, "Verify M2 encrypted");
+            HAPCrypto.CheckState(m2, HAPTLVEncoder.StateM2, "Verify M2");
+            byte[] atvPublic = HAPCrypto.Require(m2, HAPTLVEncoder.PublicKey, "Verify M2 public key");
+            byte[] encrypted = HAPCrypto.Require(m2, HAPTLVEncoder.EncryptedData, "Verify M2 encrypted");
 
             var agreement = new X25519Agreement();
             agreement.Init(clientPrivate);
@@ -68,8 +68,8 @@ namespace RokuRemoteApp.Services.AppleTV.Companion
 
             // Decrypt M2's inner TLV and check Apple TV's signature with its stored long-term key.
             Dictionary<int, byte[]> m2Inner = HAPTLVEncoder.Decode(HAPCrypto.ChaCha20Decrypt(sessionKey, "PV-Msg02", encrypted));
-            byte[] atvId = HAPCrypto.Require(m2Inner, HAPConstants.TLVIdentifier, "Verify M2 identifier");
-            byte[] atvSignature = HAPCrypto.Require(m2Inner, HAPConstants.TLVSignature, "Verify M2 signature");
+            byte[] atvId = HAPCrypto.Require(m2Inner, HAPTLVEncoder.Identifier, "Verify M2 identifier");
+            byte[] atvSignature = HAPCrypto.Require(m2Inner, HAPTLVEncoder.Signature, "Verify M2 signature");
 
             // Apple TV signs its ephemeral key | its identifier | our ephemeral key; checking
             // against the pinned AtvLtpk ties the session to the paired device.
@@ -90,12 +90,12 @@ namespace RokuRemoteApp.Services.AppleTV.Companion
             signer.BlockUpdate(clientInfo, 0, clientInfo.Length);
 
             byte[] m3Inner = HAPTLVEncoder.Encode(
-                new KeyValuePair<int, byte[]>(HAPConstants.TLVIdentifier, clientId),
-                new KeyValuePair<int, byte[]>(HAPConstants.TLVSignature, signer.GenerateSignature()));
+                new KeyValuePair<int, byte[]>(HAPTLVEncoder.Identifier, clientId),
+                new KeyValuePair<int, byte[]>(HAPTLVEncoder.Signature, signer.GenerateSignature()));
             byte[] m3Encrypted = HAPCrypto.ChaCha20Encrypt(sessionKey, "PV-Msg03", m3Inner);
             byte[] m3Tlv = HAPTLVEncoder.Encode(
-                new KeyValuePair<int, byte[]>(HAPConstants.TLVState, new byte[] { HAPConstants.StateM3 }),
-                new KeyValuePair<int, byte[]>(HAPConstants.TLVEncryptedData, m3Encrypted));
+                new KeyValuePair<int, byte[]>(HAPTLVEncoder.State, new byte[] { HAPTLVEncoder.StateM3 }),
+                new KeyValuePair<int, byte[]>(HAPTLVEncoder.EncryptedData, m3Encrypted));
 
             var m3Content = new OrderedDictionary<string, object>
             {
@@ -105,7 +105,7 @@ namespace RokuRemoteApp.Services.AppleTV.Companion
 
             // M4 carries only a state; a state other than 4 or an error TLV aborts before any keys
             // are returned.
-            HAPCrypto.CheckState(ReceiveTlv(connection), HAPConstants.StateM4, "Verify M4");
+            HAPCrypto.CheckState(ReceiveTlv(connection), HAPTLVEncoder.StateM4, "Verify M4");
 
             // Empty salt, with labels that differ per direction: ClientEncrypt is our send key and
             // ServerEncrypt our receive key; swapping them breaks decryption both ways.

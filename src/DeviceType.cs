@@ -1,0 +1,13 @@
+namespace RokuRemoteApp.Services
+{
+    public enum DeviceType
+    {
+        Unknown,
+        Roku,
+        Google,
+        FireTV,
+        WebOS,
+        AppleTV,
+        Samsung,
+    }
+}

@@ -1,0 +1,50 @@
+// Stand-in plumbing: the HTTP, HTTPS and WebSocket servers of the fake TVs, on ASP.NET Core.
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace FakeTV;
+
+public static class FakeWeb
+{
+    private static readonly Lazy<X509Certificate2> _certificate = new(() => CreateCertificate("FakeTV"));
+
+    /// <summary>The self-signed certificate made at start, served on every HTTPS port.</summary>
+    public static X509Certificate2 Certificate => _certificate.Value;
+
+    /// <summary>A new self-signed RSA certificate with its private key.</summary>
+    public static X509Certificate2 CreateCertificate(string commonName)
+    {
+        using var rsa = RSA.Create(2048);
+        var request = new CertificateRequest($"CN={commonName}", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+        return X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pkcs12), null);
+    }
+
+    /// <summary>
+    /// Starts a server on ip at the given ports (HTTPS with the self-signed certificate where
+    /// Https is set), WebSockets on, with the routes that map adds.
+    /// </summary>
+    public static async Task<WebApplication> StartAsync(string ip, Action<WebApplication> map, params (int Port, bool Https)[] ports)
+    {
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.ClearProviders();
+        builder.WebHost.ConfigureKestrel(kestrel =>
+        {
+            foreach (var (port, https) in ports)
+            {
+                kestrel.Listen(System.Net.IPAddress.Parse(ip), port, listen =>
+                {
+                    if (https) listen.UseHttps(Certificate);
+                });
+            }
+        });
+        var app = builder.Build();
+        app.UseWebSockets();
+        map(app);
+        await app.StartAsync();
+        return app;
+    }
+}

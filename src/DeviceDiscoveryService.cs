@@ -201,7 +201,13 @@ namespace RokuRemoteApp.Services
                         }
 
                         var info = (await _client.GetDeviceFriendlyInfo(locationUrl))?.Device;
-                        // An empty description still yields a device named "Unknown Device";
+                        // A description that can't be fetched or read is skipped.
+                        if (info == null)
+                        {
+                            continue;
+                        }
+
+                        // A blank friendly name still yields a device named "Unknown Device";
                         // Classify then returns Unknown for it.
                         var friendlyName = string.IsNullOrWhiteSpace(info?.FriendlyName)
                             ? "Unknown Device"

@@ -149,18 +149,16 @@ namespace RokuRemoteApp.Services
             var multicastEP = IPEndPoint.Parse(Environment.GetEnvironmentVariable("LANBENOR_SSDP_ENDPOINT") ?? "239.255.255.250:1900");
             await udp.SendAsync(requestBytes, requestBytes.Length, multicastEP);
 
-            var cts = new CancellationTokenSource();
-            while (!cts.IsCancellationRequested)
+            while (true)
             {
                 UdpReceiveResult result;
                 try
                 {
-                    // The deadline is rearmed before and after every datagram, so the timeout
-                    // counts silence since the last reply rather than total scan time; a chatty
-                    // network keeps the loop alive.
-                    cts.CancelAfter(inactivityTimeoutMs);
+                    // A new deadline for every wait, so the timeout counts silence since the last
+                    // reply was handled rather than total scan time; a chatty network keeps the
+                    // loop alive.
+                    using var cts = new CancellationTokenSource(inactivityTimeoutMs);
                     result = await udp.ReceiveAsync(cts.Token);
-                    cts.CancelAfter(inactivityTimeoutMs);
                 }
                 catch (OperationCanceledException)
                 {

@@ -33,13 +33,6 @@ public class AndroidTVTests
         return (tv, device);
     }
 
-    private static async Task<DeviceResponse> SingleAsync(IAsyncEnumerable<DeviceResponse> responses)
-    {
-        var all = new List<DeviceResponse>();
-        await foreach (var response in responses) all.Add(response);
-        return Assert.Single(all);
-    }
-
     /// <summary>Runs one power command and waits until the fake has handled its whole session.</summary>
     private static async Task PowerAsync(FakeAndroidTV tv, Func<Task<DeviceResponse>> command)
     {
@@ -90,13 +83,13 @@ public class AndroidTVTests
         var (tv, device) = await PairedAsync();
         List<DeviceRequest> requests = [new DeviceRequest(device)];
 
-        await PowerAsync(tv, () => SingleAsync(_service.StreamPowerOnResponses(requests)));
+        await PowerAsync(tv, () => _service.StreamPowerOnResponses(requests).SingleAsync().AsTask());
         Assert.True(tv.PowerOn);
-        await PowerAsync(tv, () => SingleAsync(_service.StreamPowerOffResponses(requests)));
+        await PowerAsync(tv, () => _service.StreamPowerOffResponses(requests).SingleAsync().AsTask());
         Assert.False(tv.PowerOn);
-        await PowerAsync(tv, () => SingleAsync(_service.StreamPowerOffResponses(requests)));
+        await PowerAsync(tv, () => _service.StreamPowerOffResponses(requests).SingleAsync().AsTask());
         Assert.False(tv.PowerOn);
-        await PowerAsync(tv, () => SingleAsync(_service.StreamPowerOnResponses(requests)));
+        await PowerAsync(tv, () => _service.StreamPowerOnResponses(requests).SingleAsync().AsTask());
         Assert.True(tv.PowerOn);
         await PowerAsync(tv, () => _service.TogglePower(requests[0]));
         Assert.False(tv.PowerOn);

@@ -27,13 +27,6 @@ public class FireTVTests
         return (tv, new TVDevice { Ip = tv.Ip, DeviceType = DeviceType.FireTV, DevicePaired = true, DevicePairingCertificate = credential });
     }
 
-    private static async Task<DeviceResponse> SingleAsync(IAsyncEnumerable<DeviceResponse> responses)
-    {
-        var all = new List<DeviceResponse>();
-        await foreach (var response in responses) all.Add(response);
-        return Assert.Single(all);
-    }
-
     [Fact]
     public async Task Pair_ShowsPin_ThenCompletesWithIssuedToken()
     {
@@ -90,7 +83,7 @@ public class FireTVTests
     {
         var (tv, device) = await StartAsync();
 
-        var response = await SingleAsync(_service.StreamPowerOffResponses([new DeviceRequest(device)]));
+        var response = await _service.StreamPowerOffResponses([new DeviceRequest(device)]).SingleAsync();
 
         Assert.True(response.Success, response.ResponseDetail);
         Assert.False(tv.PowerOn);
@@ -102,7 +95,7 @@ public class FireTVTests
         var (tv, device) = await StartAsync();
         tv.PowerOn = false;
 
-        var response = await SingleAsync(_service.StreamPowerOnResponses([new DeviceRequest(device)]));
+        var response = await _service.StreamPowerOnResponses([new DeviceRequest(device)]).SingleAsync();
 
         Assert.True(response.Success, response.ResponseDetail);
         Assert.True(tv.PowerOn);
@@ -115,7 +108,7 @@ public class FireTVTests
         device.MacAddress = tv.Mac;
         tv.PowerOn = false;
 
-        var turnOn = SingleAsync(_service.StreamPowerOnResponses([new DeviceRequest(device)]));
+        var turnOn = _service.StreamPowerOnResponses([new DeviceRequest(device)]).SingleAsync();
         // The DIAL confirmation comes only after 5 s, so waking before then is the magic packet's doing.
         await TestNetwork.Eventually(() => tv.PowerOn, 4000);
         var response = await turnOn;

@@ -24,13 +24,6 @@ public class SamsungTests
         return (tv, device);
     }
 
-    private static async Task<DeviceResponse> SingleAsync(IAsyncEnumerable<DeviceResponse> responses)
-    {
-        var all = new List<DeviceResponse>();
-        await foreach (var response in responses) all.Add(response);
-        return Assert.Single(all);
-    }
-
     [Fact]
     public async Task Discovery_FindsSamsung_FillsRestDetails_AndTakesTizenNamedLgAsSamsung()
     {
@@ -74,11 +67,11 @@ public class SamsungTests
     {
         var (tv, device) = await PairedAsync();
 
-        var off = await SingleAsync(_service.StreamPowerOffResponses([new DeviceRequest(device)]));
+        var off = await _service.StreamPowerOffResponses([new DeviceRequest(device)]).SingleAsync();
         Assert.True(off.Success, off.ResponseDetail);
         Assert.False(tv.PowerOn);
 
-        var on = await SingleAsync(_service.StreamPowerOnResponses([new DeviceRequest(device)]));
+        var on = await _service.StreamPowerOnResponses([new DeviceRequest(device)]).SingleAsync();
         Assert.True(on.Success, on.ResponseDetail);
         Assert.True(tv.PowerOn);
 
@@ -94,7 +87,7 @@ public class SamsungTests
         var device = new TVDevice { Ip = tv.Ip, DeviceType = DeviceType.Samsung, DevicePaired = true, DevicePairingCertificate = "12345678" };
 
         var launch = await _service.LaunchApp(device, AppConstants.Lanbenor);
-        var on = await SingleAsync(_service.StreamPowerOnResponses([new DeviceRequest(device)]));
+        var on = await _service.StreamPowerOnResponses([new DeviceRequest(device)]).SingleAsync();
 
         Assert.False(launch.Success);
         Assert.Null(tv.RunningApp);

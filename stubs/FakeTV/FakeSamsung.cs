@@ -39,16 +39,8 @@ public sealed class FakeSamsung : FakeDevice
                 ["name"] = FriendlyName,
                 ["type"] = "Samsung SmartTV"
             }.ToJsonString(), "application/json")).RequireHost($"*:{RestPort}");
-            app.Map("/api/v2/channels/samsung.remote.control", async context =>
-            {
-                if (!context.WebSockets.IsWebSocketRequest)
-                {
-                    context.Response.StatusCode = StatusCodes.Status400BadRequest;
-                    return;
-                }
-                using var socket = await context.WebSockets.AcceptWebSocketAsync();
-                await ServeAsync(socket, context.Request.Query, context.RequestAborted);
-            }).RequireHost($"*:{SecurePort}");
+            app.MapWebSocket("/api/v2/channels/samsung.remote.control",
+                (socket, context) => ServeAsync(socket, context.Request.Query, context.RequestAborted)).RequireHost($"*:{SecurePort}");
         }, (RestPort, false), (SecurePort, true));
     }
 
@@ -77,24 +69,16 @@ public sealed class FakeSamsung : FakeDevice
         }
         await Send("ms.channel.connect", data);
 
-        var buffer = new byte[8192];
         while (socket.State == WebSocketState.Open)
         {
-            using var text = new MemoryStream();
-            WebSocketReceiveResult result;
-            do
+            var text = await FakeWeb.ReceiveMessageAsync(socket, token);
+            if (text == null)
             {
-                result = await socket.ReceiveAsync(buffer, token);
-                if (result.MessageType == WebSocketMessageType.Close)
-                {
-                    await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, token);
-                    return;
-                }
-                text.Write(buffer, 0, result.Count);
+                await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, token);
+                return;
             }
-            while (!result.EndOfMessage);
 
-            var message = JsonNode.Parse(text.ToArray())!;
+            var message = JsonNode.Parse(text)!;
             var parameters = message["params"];
             if ((string?)message["method"] == "ms.remote.control" && (string?)parameters?["DataOfCmd"] == "KEY_POWER")
                 PowerOn = !PowerOn;

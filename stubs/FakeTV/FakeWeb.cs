@@ -1,8 +1,10 @@
 // Stand-in plumbing: the HTTP, HTTPS and WebSocket servers of the fake TVs, on ASP.NET Core.
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Net.WebSockets;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 
 namespace FakeTV;
@@ -46,5 +48,34 @@ public static class FakeWeb
         map(app);
         await app.StartAsync();
         return app;
+    }
+
+    /// <summary>Accepts WebSockets at the pattern and serves each; other requests get 400.</summary>
+    public static IEndpointConventionBuilder MapWebSocket(this WebApplication app, string pattern, Func<WebSocket, HttpContext, Task> serve) =>
+        app.Map(pattern, async context =>
+        {
+            if (!context.WebSockets.IsWebSocketRequest)
+            {
+                context.Response.StatusCode = StatusCodes.Status400BadRequest;
+                return;
+            }
+            using var socket = await context.WebSockets.AcceptWebSocketAsync();
+            await serve(socket, context);
+        });
+
+    /// <summary>One whole message, or null once the peer closes.</summary>
+    public static async Task<byte[]?> ReceiveMessageAsync(WebSocket socket, CancellationToken token)
+    {
+        var buffer = new byte[8192];
+        using var text = new MemoryStream();
+        WebSocketReceiveResult result;
+        do
+        {
+            result = await socket.ReceiveAsync(buffer, token);
+            if (result.MessageType == WebSocketMessageType.Close) return null;
+            text.Write(buffer, 0, result.Count);
+        }
+        while (!result.EndOfMessage);
+        return text.ToArray();
     }
 }

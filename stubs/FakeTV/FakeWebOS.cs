@@ -32,36 +32,19 @@ public sealed class FakeWebOS : FakeDevice
         {
             app.MapGet("/description.xml", () => Results.Text(Description("LG Electronics", "LG Smart TV", "LG webOS TV"), "text/xml"))
                 .RequireHost($"*:{DescriptionPort}");
-            app.Map("/", async context =>
-            {
-                if (!context.WebSockets.IsWebSocketRequest)
-                {
-                    context.Response.StatusCode = StatusCodes.Status400BadRequest;
-                    return;
-                }
-                using var socket = await context.WebSockets.AcceptWebSocketAsync();
-                await ServeAsync(socket, context.RequestAborted);
-            }).RequireHost($"*:{SecurePort}");
+            app.MapWebSocket("/", (socket, context) => ServeAsync(socket, context.RequestAborted)).RequireHost($"*:{SecurePort}");
         }, (SecurePort, true), (DescriptionPort, false));
     }
 
     /// <summary>Answers the SSAP messages of one connection until it closes.</summary>
     private async Task ServeAsync(WebSocket socket, CancellationToken token)
     {
-        var buffer = new byte[8192];
         while (socket.State == WebSocketState.Open)
         {
-            using var text = new MemoryStream();
-            WebSocketReceiveResult result;
-            do
-            {
-                result = await socket.ReceiveAsync(buffer, token);
-                if (result.MessageType == WebSocketMessageType.Close) return;
-                text.Write(buffer, 0, result.Count);
-            }
-            while (!result.EndOfMessage);
+            var text = await FakeWeb.ReceiveMessageAsync(socket, token);
+            if (text == null) return;
 
-            var message = JsonNode.Parse(text.ToArray())!.AsObject();
+            var message = JsonNode.Parse(text)!.AsObject();
             var id = (string?)message["id"];
             var payload = message["payload"] as JsonObject;
             Task Send(string type, JsonNode body) =>

@@ -24,7 +24,7 @@ public sealed class FakeAndroidTV : FakeDevice
     private const int StatusOk = 200;
     private const int StatusBadSecret = 402;
 
-    private readonly X509Certificate2 _certificate = FakeWeb.CreateCertificate("FakeAndroidTV");
+    private readonly X509Certificate2 _certificate = FakeWeb.CreateCertificate();
     private readonly ConcurrentDictionary<string, bool> _paired = new();
     private readonly CancellationTokenSource _stop = new();
     private readonly List<TcpListener> _listeners = new();

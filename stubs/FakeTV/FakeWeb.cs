@@ -1,29 +1,24 @@
 // Stand-in plumbing: the HTTP, HTTPS and WebSocket servers of the fake TVs, on ASP.NET Core.
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.WebSockets;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
+using RokuRemoteApp.Services.Android;
 
 namespace FakeTV;
 
 public static class FakeWeb
 {
-    private static readonly Lazy<X509Certificate2> _certificate = new(() => CreateCertificate("FakeTV"));
+    private static readonly Lazy<X509Certificate2> _certificate = new(CreateCertificate);
 
     /// <summary>The self-signed certificate made at start, served on every HTTPS port.</summary>
     public static X509Certificate2 Certificate => _certificate.Value;
 
-    /// <summary>A new self-signed RSA certificate with its private key.</summary>
-    public static X509Certificate2 CreateCertificate(string commonName)
-    {
-        using var rsa = RSA.Create(2048);
-        var request = new CertificateRequest($"CN={commonName}", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        using var cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
-        return X509CertificateLoader.LoadPkcs12(cert.Export(X509ContentType.Pkcs12), null);
-    }
+    /// <summary>A new self-signed RSA certificate with its private key, made as the app makes its own.</summary>
+    public static X509Certificate2 CreateCertificate() =>
+        CertificateUtils.LoadCertificateFromPEM(CertificateUtils.CreateClientCertificatePem());
 
     /// <summary>
     /// Starts a server on ip at the given ports (HTTPS with the self-signed certificate where

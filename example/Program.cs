@@ -20,20 +20,20 @@ foreach (var device in settings.Settings.Devices)
     var mode = DeviceClientFactory.GetPairingMode(device.DeviceType);
     if (mode == PairingMode.NoPairing || device.DevicePaired) continue;
 
-    deviceService.Pair(device);
-    string code = string.Empty;
-    if (mode == PairingMode.Code)
-    {
-        Console.Write($"Code shown on {device.DisplayName}: ");
-        code = Console.ReadLine() ?? string.Empty;
-    }
-    else
-    {
-        Console.WriteLine($"Accept the prompt on {device.DisplayName}.");
-    }
-
     try
     {
+        await deviceService.Pair(device);
+        string code = string.Empty;
+        if (mode == PairingMode.Code)
+        {
+            Console.Write($"Code shown on {device.DisplayName}: ");
+            code = Console.ReadLine() ?? string.Empty;
+        }
+        else
+        {
+            Console.WriteLine($"Accept the prompt on {device.DisplayName}.");
+        }
+
         device.DevicePairingCertificate = await deviceService.CompletePairing(device, code);
         device.DevicePaired = true;
         Console.WriteLine($"Paired {device.DisplayName}.");

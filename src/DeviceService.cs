@@ -14,10 +14,10 @@ namespace RokuRemoteApp.Services
         }
 
         /// <summary>
-        /// async void: callers cannot await pairing or observe its failure, and any exception from
-        /// InitiatePairingAsync is swallowed here.
+        /// Starts pairing; the task ends once the TV shows its code or prompt, and fails with
+        /// InitiatePairingAsync's exception.
         /// </summary>
-        public async void Pair(TVDevice device)
+        public async Task Pair(TVDevice device)
         {
             TVPairingClient pairingClient = GetOrCreatePairingClient(device);
             if (pairingClient == null)
@@ -25,13 +25,7 @@ namespace RokuRemoteApp.Services
                 return;
             }
 
-            try
-            {
-                await pairingClient.InitiatePairingAsync();
-            }
-            catch
-            {
-            }
+            await pairingClient.InitiatePairingAsync();
         }
         
         public async Task<string> CompletePairing(TVDevice device, string confirmationCode)

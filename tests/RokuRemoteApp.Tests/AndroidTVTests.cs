@@ -19,7 +19,7 @@ public class AndroidTVTests
     {
         var tv = await _net.AddAsync(new FakeAndroidTV(_net.NextIp(), _net.NextMac()));
         var device = new TVDevice { Ip = tv.Ip, DeviceType = DeviceType.Google };
-        _service.Pair(device);
+        await _service.Pair(device);
         await TestNetwork.Eventually(() => tv.ShownCode != null);
         return (tv, device);
     }

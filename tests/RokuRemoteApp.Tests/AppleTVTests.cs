@@ -21,11 +21,7 @@ public class AppleTVTests(TestNetwork net)
     private static async Task<string> PairAsync(FakeAppleTV fake, TVDevice device, Func<string, string> enteredPin)
     {
         var service = new DeviceService();
-        service.Pair(device);
-        await TestNetwork.Eventually(() => fake.Pin != null);
-        // Pair is async void, so nothing says when the client has read M2 (it needs the salt and B
-        // from it before CompletePairing); the person reading the PIN off the screen gives it time.
-        await Task.Delay(250);
+        await service.Pair(device);
         return await service.CompletePairing(device, enteredPin(fake.Pin!));
     }
 

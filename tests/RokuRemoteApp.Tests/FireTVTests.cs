@@ -33,7 +33,7 @@ public class FireTVTests
         var (tv, _) = await StartAsync(withToken: false);
         var device = new TVDevice { Ip = tv.Ip, DeviceType = DeviceType.FireTV };
 
-        _service.Pair(device);
+        await _service.Pair(device);
         await TestNetwork.Eventually(() => tv.ShownPin != null);
         string credential = await _service.CompletePairing(device, tv.ShownPin!);
 

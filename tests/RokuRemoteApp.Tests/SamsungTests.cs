@@ -18,7 +18,7 @@ public class SamsungTests
     {
         var tv = await _net.AddAsync(new FakeSamsung(_net.NextIp(), _net.NextMac()));
         var device = new TVDevice { Ip = tv.Ip, DeviceType = DeviceType.Samsung, MacAddress = tv.Mac };
-        _service.Pair(device);
+        await _service.Pair(device);
         device.DevicePairingCertificate = await _service.CompletePairing(device, "");
         device.DevicePaired = true;
         return (tv, device);

@@ -17,7 +17,7 @@ public class WebOSTests
     {
         var tv = await _net.AddAsync(new FakeWebOS(_net.NextIp(), _net.NextMac()));
         var device = new TVDevice { Ip = tv.Ip, Name = tv.FriendlyName, DeviceType = DeviceType.WebOS, MacAddress = tv.Mac };
-        service.Pair(device);
+        await service.Pair(device);
         var key = await service.CompletePairing(device, "");
         device.DevicePairingCertificate = key;
         device.DevicePaired = true;

@@ -17,6 +17,7 @@ namespace RokuRemoteApp.Services.Android
         protected SslProtocols _tls = SslProtocols.Tls12;
         private SslStream? _networkStream;
         protected X509Certificate2? _clientCertificate;
+        private X509Certificate2? _serverCertificate;
         private TcpClient? _client;
 
         /// <summary>
@@ -64,6 +65,9 @@ namespace RokuRemoteApp.Services.Android
             if (_clientCertificate != null)
                 throw new InvalidOperationException("Client certificate already set!");
             _clientCertificate = CertificateUtils.LoadCertificateFromPEM(clientCertificate);
+            var certificates = new X509Certificate2Collection();
+            certificates.ImportFromPem(clientCertificate);
+            _serverCertificate = certificates.Count > 1 ? certificates[1] : null;
         }
 
         protected SslStream GetNetworkStream()
@@ -80,10 +84,12 @@ namespace RokuRemoteApp.Services.Android
 
             var connectionConfig = new { Protocol = SslProtocols.Tls12, TargetHost = GetIP() };
             
-            // Create a basic validation callback
+            // The TV's certificate is self-signed: pairing proves it by the code the TV shows, and the
+            // credential that pairing returns holds it after the client certificate, so that only this
+            // TV is trusted later.
             RemoteCertificateValidationCallback validationCallback = (sender, certificate, chain, sslPolicyErrors) =>
             {
-                return true;
+                return _serverCertificate == null || (certificate != null && certificate.GetCertHash().AsSpan().SequenceEqual(_serverCertificate.GetCertHash()));
             };
 
             TcpClient? client = null;

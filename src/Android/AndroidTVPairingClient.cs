@@ -10,8 +10,8 @@ namespace RokuRemoteApp.Services.Android
 {
     /// <summary>
     /// Pairs with an Android TV on its pairing port: the TV shows a six-hex-digit code, the secret
-    /// made from it and both certificates admits the client certificate, and that certificate's PEM
-    /// is the credential.
+    /// made from it and both certificates admits the client certificate, and that certificate's PEM,
+    /// followed by the TV's certificate, is the credential.
     /// </summary>
     public class AndroidTVPairingClient : AndroidTVClientBase, TVPairingClient
     {
@@ -53,8 +53,9 @@ namespace RokuRemoteApp.Services.Android
         }
 
         /// <summary>
-        /// Sends the secret made from the code the TV shows and returns the PEM credential. A code
-        /// whose first two digits do not match the secret's first byte is wrong and is sent nowhere.
+        /// Sends the secret made from the code the TV shows and returns the PEM credential, which pins
+        /// the TV's certificate for the remote connection. A code whose first two digits do not match
+        /// the secret's first byte is wrong and is sent nowhere.
         /// </summary>
         public async Task<string> CompletePairingAsync(string confirmationCode)
         {
@@ -71,7 +72,7 @@ namespace RokuRemoteApp.Services.Android
 
             await ExchangeAsync(stream, 40, AndroidTVMessage.Encode((1, secret))).ConfigureAwait(false);
             Dispose();
-            return _certificatePem;
+            return _certificatePem + serverCertificate.ExportCertificatePem() + "\n";
         }
 
         /// <summary>

@@ -6,12 +6,12 @@ namespace RokuRemoteApp.Services.Android
 {
     /// <summary>
     /// The Android TV credential: a self-signed RSA client certificate and its private key as PEM
-    /// text.
+    /// text, to which pairing adds the TV's certificate.
     /// </summary>
     public static class CertificateUtils
     {
         /// <summary>
-        /// Loads the certificate with its private key from PEM text holding both. The PKCS#12 round
+        /// Loads the first certificate with its private key from PEM text holding both. The PKCS#12 round
         /// trip gives a certificate whose key SslStream can use for client authentication.
         /// </summary>
         public static X509Certificate2 LoadCertificateFromPEM(string pem)

@@ -24,7 +24,6 @@ public sealed class FakeAndroidTV : FakeDevice
     private const int StatusOk = 200;
     private const int StatusBadSecret = 402;
 
-    private readonly X509Certificate2 _certificate = FakeWeb.CreateCertificate();
     private readonly ConcurrentDictionary<string, bool> _paired = new();
     private readonly CancellationTokenSource _stop = new();
     private readonly List<TcpListener> _listeners = new();
@@ -34,6 +33,8 @@ public sealed class FakeAndroidTV : FakeDevice
     {
     }
 
+    /// <summary>The certificate it answers with, its own self-signed one unless a test sets another's.</summary>
+    public X509Certificate2 Certificate { get; set; } = FakeWeb.CreateCertificate();
     /// <summary>The six-hex-digit code it last showed on screen; null until pairing asks for one.</summary>
     public string? ShownCode { get; private set; }
     /// <summary>Pairing secrets received, right or wrong.</summary>
@@ -71,7 +72,7 @@ public sealed class FakeAndroidTV : FakeDevice
                     {
                         await ssl.AuthenticateAsServerAsync(new SslServerAuthenticationOptions
                         {
-                            ServerCertificate = _certificate,
+                            ServerCertificate = Certificate,
                             ClientCertificateRequired = true,
                             EnabledSslProtocols = SslProtocols.Tls12,
                             RemoteCertificateValidationCallback = (_, _, _, _) => true,
@@ -105,7 +106,7 @@ public sealed class FakeAndroidTV : FakeDevice
             else if (message.ContainsKey(30))
             {
                 var clientKey = client.GetRSAPublicKey()!.ExportParameters(false);
-                var serverKey = _certificate.GetRSAPublicKey()!.ExportParameters(false);
+                var serverKey = Certificate.GetRSAPublicKey()!.ExportParameters(false);
                 var nonce = RandomNumberGenerator.GetBytes(2);
                 expected = SHA256.HashData([.. clientKey.Modulus!, .. clientKey.Exponent!, .. serverKey.Modulus!, .. serverKey.Exponent!, .. nonce]);
                 ShownCode = Convert.ToHexString([expected[0], .. nonce]);

@@ -112,6 +112,18 @@ public class AndroidTVTests
     }
 
     [Fact]
+    public async Task LaunchApp_WhenTheTVAnswersWithAnotherCertificate_Fails()
+    {
+        var (tv, device) = await PairedAsync();
+        tv.Certificate = FakeWeb.CreateCertificate();
+
+        var response = await _service.LaunchApp(device, AppConstants.Lanbenor);
+
+        Assert.False(response.Success);
+        Assert.Null(tv.RunningApp);
+    }
+
+    [Fact]
     public async Task Discovery_YieldsItAsGoogle()
     {
         var tv = await _net.AddAsync(new FakeAndroidTV(_net.NextIp(), _net.NextMac()));

@@ -202,8 +202,8 @@ public class FireTVClient : FireTVClientBase, ITVClient
 
     private async Task<bool> IsAwakeAsync()
     {
-        string? response = await SendDialRequestAsync("POST", "/apps/FireTVRemote", null);
-        return response != null && IsSuccess(response);
+        string? response = await SendDialRequestAsync("GET", "/apps/FireTVRemote", null);
+        return response != null && IsSuccess(response) && response.Contains("<state>running</state>", StringComparison.Ordinal);
     }
 
     private static string ParseToken(string credential)

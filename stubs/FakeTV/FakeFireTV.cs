@@ -83,6 +83,9 @@ public sealed class FakeFireTV : FakeDevice
                 Print("DIAL launch FireTVRemote");
                 return Results.StatusCode(StatusCodes.Status201Created);
             }).RequireHost($"*:{DialPort}");
+            app.MapGet("/apps/FireTVRemote", () => Results.Text(
+                    $"<service xmlns=\"urn:dial-multiscreen-org:schemas:dial\"><name>FireTVRemote</name><state>{(PowerOn ? "running" : "stopped")}</state></service>", "text/xml"))
+                .RequireHost($"*:{DialPort}");
             app.MapGet("/dd.xml", () => Results.Text(Description("Amazon", "AFTMM", "Amazon Fire TV"), "text/xml"))
                 .RequireHost($"*:{DialPort}");
 

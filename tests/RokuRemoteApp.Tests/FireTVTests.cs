@@ -105,8 +105,14 @@ public class FireTVTests
     public async Task TurnOn_WithMac_WakesByWakeOnLan_ThenConfirmsOverDial()
     {
         var (tv, device) = await StartAsync();
-        device.MacAddress = tv.Mac;
         tv.PowerOn = false;
+        device.MacAddress = _net.NextMac();
+
+        var unwoken = await _service.StreamPowerOnResponses([new DeviceRequest(device)]).SingleAsync();
+        Assert.False(unwoken.Success);
+        Assert.False(tv.PowerOn);
+
+        device.MacAddress = tv.Mac;
 
         var turnOn = _service.StreamPowerOnResponses([new DeviceRequest(device)]).SingleAsync();
         // The DIAL confirmation comes only after 5 s, so waking before then is the magic packet's doing.
@@ -117,14 +123,17 @@ public class FireTVTests
     }
 
     [Fact]
-    public async Task TogglePower_SwitchesOffWhenDialAnswers()
+    public async Task TogglePower_SleepsItWhenAwake_AndWakesItWhenAsleep()
     {
         var (tv, device) = await StartAsync();
 
-        var response = await _service.TogglePower(new DeviceRequest(device));
-
-        Assert.True(response.Success, response.ResponseDetail);
+        var off = await _service.TogglePower(new DeviceRequest(device));
+        Assert.True(off.Success, off.ResponseDetail);
         Assert.False(tv.PowerOn);
+
+        var on = await _service.TogglePower(new DeviceRequest(device));
+        Assert.True(on.Success, on.ResponseDetail);
+        Assert.True(tv.PowerOn);
     }
 
     [Fact]

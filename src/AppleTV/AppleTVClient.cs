@@ -35,9 +35,9 @@ public class AppleTVClient : ITVClient
             await Task.Run(() => SendHidPress(HidWake)).ConfigureAwait(false);
             return new DeviceResponse(request, true, "Successfully powered on.");
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            return new DeviceResponse(request, true, "Wake attempted."); // device may already be on
+            return new DeviceResponse(request, false, "Power on failed: " + ex.Message);
         }
     }
 

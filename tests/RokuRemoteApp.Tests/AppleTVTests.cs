@@ -109,9 +109,11 @@ public class AppleTVTests(TestNetwork net)
 
         var launch = await service.LaunchApp(device, AppConstants.Lanbenor);
         var toggle = await service.TogglePower(new DeviceRequest(device, AppConstants.Lanbenor));
+        var on = await service.StreamPowerOnResponses([new DeviceRequest(device, AppConstants.Lanbenor)]).SingleAsync();
 
         Assert.False(launch.Success);
         Assert.False(toggle.Success);
+        Assert.False(on.Success);
         Assert.Equal(0, fake.Connections);
     }
 }

@@ -90,7 +90,9 @@ namespace RokuRemoteApp.Services.AppleTV.Companion
         {
             try
             {
-                // Stored before Connect so the catch below can close a half-open connection.
+                // A phase 1 that was never completed is closed first; the new connection is stored
+                // before Connect so the catch below can close a half-open connection.
+                CloseConnection();
                 _connection = new CompanionConnection();
                 _connection.Connect(_ip, _companionPort, ConnectTimeoutMs);
                 SendM1();

@@ -118,7 +118,7 @@ public sealed class RokuClient : ITVClient
         }
         catch
         {
-            return new DeviceResponse(new HttpResponseMessage(), deviceRequest, false, "Power on failed.");
+            return new DeviceResponse(new HttpResponseMessage(), deviceRequest, false, powerOn ? "Power off failed." : "Power on failed.");
         }
     }
 

@@ -58,8 +58,16 @@ namespace RokuRemoteApp.Services.WebOS
 
             using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
             {
-                await ws.ConnectAsync(new Uri($"wss://{ip}:{SecurePort}"), cts.Token)
-                        .ConfigureAwait(false);
+                try
+                {
+                    await ws.ConnectAsync(new Uri($"wss://{ip}:{SecurePort}"), cts.Token)
+                            .ConfigureAwait(false);
+                }
+                catch
+                {
+                    ws.Dispose();
+                    throw;
+                }
             }
 
             _ws = ws;
@@ -98,7 +106,9 @@ namespace RokuRemoteApp.Services.WebOS
             }
             catch (Exception ex)
             {
-                FailAllPending(ex);
+                // A loop closed for a reconnect leaves the new connection's requests alone.
+                if (!token.IsCancellationRequested)
+                    FailAllPending(ex);
             }
         }
 
@@ -223,7 +233,15 @@ namespace RokuRemoteApp.Services.WebOS
             var tcs = new TaskCompletionSource<JsonNode>(TaskCreationOptions.RunContinuationsAsynchronously);
             _pending[id] = tcs;
 
-            await SendTextAsync(message).ConfigureAwait(false);
+            try
+            {
+                await SendTextAsync(message).ConfigureAwait(false);
+            }
+            catch
+            {
+                _pending.TryRemove(id, out _);
+                throw;
+            }
 
             using var timeoutCts = new CancellationTokenSource(timeoutMs);
             var timeoutTask = Task.Delay(-1, timeoutCts.Token);

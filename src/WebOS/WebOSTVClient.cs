@@ -1,3 +1,4 @@
+using System.Net.WebSockets;
 using System.Text.Json.Nodes;
 using RokuRemoteApp.Services.Model;
 
@@ -42,8 +43,13 @@ namespace RokuRemoteApp.Services.WebOS
                 await SendRequestAsync("ssap://system/turnOff", null).ConfigureAwait(false);
                 return new DeviceResponse(request, true, "Successfully powered off.");
             }
+            catch (Exception ex) when (ex is not (WebSocketException or OperationCanceledException))
+            {
+                return new DeviceResponse(request, false, "Power off failed: " + ex.Message);
+            }
             catch
             {
+                // A refused, timed-out or dropped connection is a TV that is off.
                 return new DeviceResponse(request, true, "TV is already off.");
             }
         }

@@ -89,7 +89,8 @@ namespace RokuRemoteApp.Services.Android
             // TV is trusted later.
             RemoteCertificateValidationCallback validationCallback = (sender, certificate, chain, sslPolicyErrors) =>
             {
-                return _serverCertificate == null || (certificate != null && certificate.GetCertHash().AsSpan().SequenceEqual(_serverCertificate.GetCertHash()));
+                return _serverCertificate == null ||
+                    (certificate != null && certificate.GetCertHash().AsSpan().SequenceEqual(_serverCertificate.GetCertHash()));
             };
 
             TcpClient? client = null;

@@ -11,8 +11,8 @@ namespace RokuRemoteApp.Services.Android
     public static class CertificateUtils
     {
         /// <summary>
-        /// Loads the first certificate with its private key from PEM text holding both. The PKCS#12 round
-        /// trip gives a certificate whose key SslStream can use for client authentication.
+        /// Loads the first certificate with its private key from PEM text holding both. The PKCS#12
+        /// round trip gives a certificate whose key SslStream can use for client authentication.
         /// </summary>
         public static X509Certificate2 LoadCertificateFromPEM(string pem)
         {
